@@ -14,7 +14,8 @@ namespace RalriRio.Common
     {
         private delegate void PVPUsePrototype(JassStringArg MapId, JassStringArg SecretKey);
         private delegate JassBoolean UsePrototype();
-        internal const string Url =  "http://203.0.113.10:5050/";
+        internal static string Url => "http://" + Host + ":5050/";
+        private static string Host => Environment.GetEnvironmentVariable("GAME_SERVER_HOST") ?? "203.0.113.10";
 
         internal static string Post(string method, object obj, string SecretKey, string MapId)
         {
@@ -311,7 +312,7 @@ namespace RalriRio.Common
             using (HttpClient client = new HttpClient())
             {
                 client.Timeout = new TimeSpan(0, 0, 10);
-                return (client.GetAsync("http://203.0.113.11:8080/" + method)).Result.Content.ReadAsStringAsync().Result;
+                return (client.GetAsync((Environment.GetEnvironmentVariable("TIME_SERVER_URL") ?? "http://203.0.113.11:8080/") + method)).Result.Content.ReadAsStringAsync().Result;
             }
         }
 
@@ -320,7 +321,7 @@ namespace RalriRio.Common
             using (HttpClient client = new HttpClient())
             {
                 client.Timeout = new TimeSpan(0, 0, 10);
-                return (client.GetAsync("https://time2.gameservice.example/" + method)).Result.Content.ReadAsStringAsync().Result;
+                return (client.GetAsync((Environment.GetEnvironmentVariable("TIME_SERVER2_URL") ?? "https://time2.gameservice.example/") + method)).Result.Content.ReadAsStringAsync().Result;
             }
         }
 
@@ -347,7 +348,7 @@ namespace RalriRio.Common
             HttpClient client = new HttpClient();
             client.Timeout = new TimeSpan(0, 0, 10);
 
-            string address = client.GetStringAsync("http://203.0.113.10:5000/nowIP").Result.Trim();
+            string address = client.GetStringAsync("http://" + Host + ":5000/nowIP").Result.Trim();
             Trace.WriteLine(address);
             return address;
         }
