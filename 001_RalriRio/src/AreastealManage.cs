@@ -199,7 +199,7 @@ namespace RalriRio
                     UserId = Connector.FixUserId;
                 }
                 // Unlike the per-area cache, entries here are not removed before the request, so
-                // results from earlier calls stay in the dictionary.
+                // areas from earlier calls stay in the dictionary.
                 if (AreasInfo == null)
                 {
                     AreasInfo = new Dictionary<int, AreastealModel>();
@@ -216,8 +216,8 @@ namespace RalriRio
                 foreach(var value in list)
                 {
                     // Each entry is stored under its own Area, so an area has at most one entry
-                    // here.
-                    AreasInfo.Add(value.Area, value);
+                    // here; a refresh replaces the area's earlier entry.
+                    AreasInfo[value.Area] = value;
                 }
                 return AreasInfo.Count;
             }

@@ -100,6 +100,25 @@ namespace RalriRio.Tests
             return Natives.Call(name, args);
         }
 
+        /// <summary>An operator's post to the stand-in's port 5000.</summary>
+        protected static string Operator(string path, string json)
+        {
+            using (var client = new System.Net.Http.HttpClient())
+            {
+                var content = new System.Net.Http.StringContent(json, Encoding.UTF8, "application/json");
+                return client.PostAsync("http://127.0.0.1:5000" + path, content).Result.Content.ReadAsStringAsync().Result;
+            }
+        }
+
+        /// <summary>Inits a user's object, waiting out a socket the stand-in still holds, then waits for the chat socket.</summary>
+        protected static void InitObject(string map, string user, string character)
+        {
+            int result = -2;
+            Until(() => (result = (int)Call("ObjectCharacterInit", map, user, "secret-" + map, character)) != -2);
+            Assert.Equal(0, result);
+            Until(() => (bool)Call("ObjectCharacterServerConnectCheck"));
+        }
+
         /// <summary>Waits up to five seconds for what a socket brings.</summary>
         protected static void Until(Func<bool> done)
         {

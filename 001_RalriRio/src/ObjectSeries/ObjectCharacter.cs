@@ -121,7 +121,8 @@ namespace RalriRio.ObjectSeries
         }
         internal static void OnMapEnd()
         {
-            objects.Clear();
+            // objects is kept until the next OnMapLoad, which saves a requested end-game save
+            // from it and then clears it.
             Scores.Clear();
             GameFlag = false;
             CloseSocket();
@@ -566,7 +567,7 @@ namespace RalriRio.ObjectSeries
         }
         /// <summary>
         /// Only records the request. The save itself happens at the next OnMapLoad, using the field
-        /// data present at that time. A later call replaces the earlier request.
+        /// data present when the game ended. A later call replaces the earlier request.
         /// </summary>
         private static void ObjectCharacterUseEndGameSave(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character)
         {
