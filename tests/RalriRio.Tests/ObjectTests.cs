@@ -104,6 +104,21 @@ namespace RalriRio.Tests
         }
 
         [Fact]
+        public void ObjectCharacterListComesInNaturalOrder()
+        {
+            foreach (string character in new[] { "Char10", "Char2", "char1" })
+            {
+                InitObject("map2", "bob", character);
+                Assert.Equal(OK, Call("ObjectCharacterSave", "map2", "bob", "secret-map2", character));
+                Call("ObjectCharacterResetCharacter", "bob");
+            }
+            Assert.Equal(3, Call("ObjectCharacterGetCharacterCount", "map2", "bob", "secret-map2"));
+            Assert.Equal("char1", Call("ObjectCharacterGetCharacterNameByIndex", "bob", "0"));
+            Assert.Equal("Char2", Call("ObjectCharacterGetCharacterNameByIndex", "bob", "1"));
+            Assert.Equal("Char10", Call("ObjectCharacterGetCharacterNameByIndex", "bob", "2"));
+        }
+
+        [Fact]
         public void EndGameSaveIsSavedAtTheNextMapLoad()
         {
             InitObject("map1", "carol", "End");

@@ -19,6 +19,18 @@ namespace RalriRio.Tests
         }
 
         [Fact]
+        public void CharacterListComesInNaturalOrder()
+        {
+            foreach (string character in new[] { "Char10", "Char2", "char1" })
+                Assert.Equal(OK, Call("SetSaveCode", "map2", "carol", "secret-map2", character, "code"));
+            Assert.Equal(3, Call("RPGGetCharacterCount", "map2", "carol", "secret-map2"));
+            Assert.Equal("char1", Call("RPGGetCharacterNameByIndex", "carol", "0"));
+            Assert.Equal("Char2", Call("RPGGetCharacterNameByIndex", "carol", "1"));
+            Assert.Equal("Char10", Call("RPGGetCharacterNameByIndex", "carol", "2"));
+            Assert.StartsWith("AlviDor서버에 접속할 수 없거나 로드가 실패하였습니다.", (string)Call("RPGGetCharacterNameByIndex", "carol", "3"));
+        }
+
+        [Fact]
         public void WrongConnectionCodeReachesTheNativeAsRefusal()
         {
             Assert.Equal("JN코드가 맞지 않거나 없습니다.", Call("SetSaveCode", "map1", "mallory", "secret-map1", "Hero", "code"));
