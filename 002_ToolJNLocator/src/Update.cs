@@ -14,7 +14,7 @@ namespace ToolJNLocator
 {
     public class Update : IUpdate
     {
-        private const string HashURL = "https://api.tool-updates.example/api/JNUpdateCheck/FileInfo";
+        private static string HashURL => Environment.GetEnvironmentVariable("UPDATE_INFO_URL") ?? "https://api.tool-updates.example/api/JNUpdateCheck/FileInfo";
         private const string RelativeLibPath = "lib";
         private const string RelativePluginPath = "Plugins";
 
