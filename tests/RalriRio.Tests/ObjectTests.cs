@@ -1,6 +1,6 @@
 using System;
-using System.Net;
 using System.Net.WebSockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -74,6 +74,9 @@ namespace RalriRio.Tests
                 other.Options.SetRequestHeader("MapId", "map1");
                 other.Options.SetRequestHeader("UserId", "carol");
                 other.ConnectAsync(new Uri("ws://127.0.0.1:5000/Origin"), CancellationToken.None).Wait();
+                // Its own message coming back shows that the stand-in holds the socket.
+                other.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("{\"Type\":\"GlobalMessages\",\"Message\":\"aGk=\"}")), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                other.ReceiveAsync(new ArraySegment<byte>(new byte[4096]), CancellationToken.None).Wait();
                 Assert.Equal(-2, Call("ObjectCharacterInit", "map1", "carol", "secret-map1", "Err"));
                 other.Abort();
             }
