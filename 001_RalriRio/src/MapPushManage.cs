@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
@@ -25,7 +26,7 @@ namespace RalriRio
 
         /// <summary>
         /// This is async void, so PushReg returns at once and every exception has to be caught
-        /// here. Each call makes a new client and overwrites the previous reference.
+        /// here. Each call disposes the previous client, which ends its loop, and makes a new one.
         /// </summary>
         private static async void RunSocket(string MapId)
         {
@@ -34,16 +35,23 @@ namespace RalriRio
                 Trace.WriteLine("공지소켓 준비");
                 var url = Connector.SocketUrl();
                 var address = $"ws://{url}:5000";
-                client = new ClientWebSocket();
+                client?.Dispose();
+                var socket = client = new ClientWebSocket();
                 client.Options.SetRequestHeader("MapId", MapId);
                 await client.ConnectAsync(new Uri(address + "/Notice"), CancellationToken.None);
                 while (true)
                 {
-                    // One receive reads at most 4096 bytes. A longer message arrives in parts, the
-                    // first part does not parse as JSON, and the catch ends the loop.
+                    // One receive reads at most 4096 bytes, so the parts of a longer or split
+                    // message are joined until its end before it is parsed.
                     var buffer = new byte[4096];
-                    var result = await client.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    var jobject = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    var message = new List<byte>();
+                    WebSocketReceiveResult result;
+                    do
+                    {
+                        result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                        message.AddRange(new ArraySegment<byte>(buffer, 0, result.Count));
+                    } while (!result.EndOfMessage);
+                    var jobject = JObject.Parse(Encoding.UTF8.GetString(message.ToArray()));
 
                     Trace.WriteLine("공지 푸쉬 받음");
                     // Joins type, title and Link with "||". A missing key adds nothing between the

@@ -208,11 +208,11 @@ namespace RalriRio
         internal static void OnMapEnd()
         {
 
-            if (MapId == null) return;
             try
             {
                 // A return here still runs the finally, so the state is reset even when nothing
                 // was sent.
+                if (MapId == null) return;
                 if (SelectedCharacter == null) return;
                 var userId = Local.GetNickname();
                 if (userId == null) return;

@@ -22,9 +22,11 @@ namespace ToolJNLocator
         {
             try
             {
-                HttpClient httpClient = new HttpClient();
-
-                string s = await httpClient.GetStringAsync(HashURL);
+                string s;
+                using (HttpClient httpClient = new HttpClient())
+                {
+                    s = await httpClient.GetStringAsync(HashURL);
+                }
 
                 if (s == null)
                 {
@@ -37,6 +39,7 @@ namespace ToolJNLocator
                 ResModel model = JsonConvert.DeserializeObject<ResModel>(s);
 
                 int res = 1;
+                bool failed = false;
 
 
                 foreach (ResModel.Data footerFile in model.Lib)
@@ -69,7 +72,7 @@ namespace ToolJNLocator
                         if (strBuilder.ToString() != footerFile.Hash)
                         {
                             res = 0;
-                            await InstallBinary(footerFile.Name, path, footerFile.Link);
+                            failed |= !await InstallBinary(footerFile.Name, path, footerFile.Link);
                         }
                     }
                 }
@@ -103,12 +106,12 @@ namespace ToolJNLocator
                         {
                             res = 0;
 
-                            await InstallBinary(footerFile.Name, path, footerFile.Link);
+                            failed |= !await InstallBinary(footerFile.Name, path, footerFile.Link);
                         }
                     }
                 }
 
-                return res;
+                return failed ? -1 : res;
             }
             catch(Exception ex)
             {
@@ -137,7 +140,7 @@ namespace ToolJNLocator
                     File.Delete(UpdatePath);
                 }
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
             {
                 Console.WriteLine("에러발생 : 이미 다른 프로세스가 해당 파일을 사용하고 있습니다.");
             }

@@ -62,6 +62,7 @@ namespace RalriRio.Tests
         public void InitRefusesWrongKeySecondInitAndAUserInUse()
         {
             Assert.Equal(-1, Call("ObjectCharacterInit", "map1", "carol", "wrong-key", "Err"));
+            Assert.Equal(-999, CallWhileServerDown("ObjectCharacterInit", "map1", "carol", "secret-map1", "Err"));
             ServerFixture.Plugin.OnMapEnd();
             ServerFixture.Plugin.OnMapLoad();
             InitObject("map1", "carol", "Err");
@@ -126,11 +127,13 @@ namespace RalriRio.Tests
         {
             InitObject("map1", "carol", "End");
             Call("ObjectCharacterSetInt", "carol", "lv", "9");
+            Call("ObjectCharacterSetScore", "carol", "1000000");
             Call("ObjectCharacterUseEndGameSave", "map1", "carol", "secret-map1", "End");
             ServerFixture.Plugin.OnMapEnd();
             ServerFixture.Plugin.OnMapLoad();
             InitObject("map1", "carol", "End");
             Assert.Equal(9, Call("ObjectCharacterGetInt", "carol", "lv"));
+            Assert.Equal(2, Call("GetUserRankType1", "map1", "secret-map1", "999999"));
         }
 
         [Fact]
@@ -186,6 +189,7 @@ namespace RalriRio.Tests
             Assert.Equal(0, Call("ObjectCharacterShareGetInt", "bob", "gold"));
             Assert.Equal(-3, Call("ObjectCharacterShareInit", "map1", "bob", "secret-map1", "Shared"));
             Call("ObjectCharacterShareResetCharacter", "bob");
+            Assert.Equal(-999, CallWhileServerDown("ObjectCharacterShareInit", "map1", "bob", "secret-map1", "Other"));
             Assert.Equal(0, Call("ObjectCharacterShareInit", "map1", "bob", "secret-map1", "Other"));
             Assert.Equal(30, Call("ObjectCharacterShareGetInt", "bob", "gold"));
             Assert.Equal("north", Call("ObjectCharacterShareGetString", "bob", "house"));

@@ -100,6 +100,20 @@ namespace RalriRio.Tests
             return Natives.Call(name, args);
         }
 
+        /// <summary>Calls a native while the game server cannot be reached.</summary>
+        protected static object CallWhileServerDown(string name, params string[] args)
+        {
+            Environment.SetEnvironmentVariable("GAME_SERVER_HOST", "127.0.0.2");
+            try
+            {
+                return Call(name, args);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER_HOST", "127.0.0.1");
+            }
+        }
+
         /// <summary>An operator's post to the stand-in's port 5000.</summary>
         protected static string Operator(string path, string json)
         {

@@ -89,6 +89,8 @@ namespace RalriRio.Tests
             Assert.Equal(true, Call("ObjectCharacterEndSync", "bob"));
             Assert.Equal(5, Call("ObjectCharacterGetInt", "bob", "lv"));
             Assert.Equal(false, Call("ObjectCharacterEndSync", "bob"));
+            Call("ObjectCharacterAddScore", "bob", "4");
+            Assert.Equal(4, Call("ObjectCharacterGetUserScore", "bob"));
 
             Assert.Equal(true, Call("ObjectCharacterBeginSync", "bob", "1"));
             Assert.Equal(true, Call("ObjectCharacterSetSyncData", "bob", "0", "not json"));

@@ -43,6 +43,13 @@ namespace RalriRio.Tests
             File.WriteAllText(Path.Combine(folder, "Plugins/chat.dll"), "changed here");
             Assert.Equal(0, await new Update().Start(folder));
             Assert.Equal("chat v1", File.ReadAllText(Path.Combine(folder, "Plugins/chat.dll")));
+
+            // A download that cannot be saved fails the run; the other files are still replaced.
+            File.WriteAllText(Published("lib/extra.dll"), "extra v1");
+            File.WriteAllText(Published("Plugins/chat.dll"), "chat v2");
+            Directory.CreateDirectory(Path.Combine(folder, "lib/extra.dll"));
+            Assert.Equal(-1, await new Update().Start(folder));
+            Assert.Equal("chat v2", File.ReadAllText(Path.Combine(folder, "Plugins/chat.dll")));
         }
 
         [Fact]

@@ -340,17 +340,18 @@ namespace RalriRio.Common
         }
 
         /// <summary>
-        /// The client is never disposed. The reply is trimmed because it is used as an address
-        /// string.
+        /// The reply is trimmed because it is used as an address string.
         /// </summary>
         internal static string SocketUrl()
         {
-            HttpClient client = new HttpClient();
-            client.Timeout = new TimeSpan(0, 0, 10);
+            using (HttpClient client = new HttpClient())
+            {
+                client.Timeout = new TimeSpan(0, 0, 10);
 
-            string address = client.GetStringAsync("http://" + Host + ":5000/nowIP").Result.Trim();
-            Trace.WriteLine(address);
-            return address;
+                string address = client.GetStringAsync("http://" + Host + ":5000/nowIP").Result.Trim();
+                Trace.WriteLine(address);
+                return address;
+            }
         }
 
         private static string SHA512HashFunc(string str)

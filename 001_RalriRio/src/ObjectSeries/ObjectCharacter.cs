@@ -98,10 +98,11 @@ namespace RalriRio.ObjectSeries
                 try
                 {
                     // The deferred end-game save runs at the next map load, using whatever object
-                    // was left in memory for the user. It must therefore run before
-                    // objects.Clear() below. Any failure, including a missing user, is swallowed
+                    // and score were left in memory for the user. It must therefore run before
+                    // objects.Clear() and Scores.Clear() below. Any failure, including a missing user, is swallowed
                     // so that loading still proceeds.
                     EndGameAutoSaveModel.ObjectCode = JsonConvert.SerializeObject(objects[EndGameAutoSaveModel.UserId]);
+                    EndGameAutoSaveModel.Score = Scores[EndGameAutoSaveModel.UserId];
                     Connector.Post("api/JNObjects/SaveObjectCharacter", EndGameAutoSaveModel, EndGameAutoSaveModel.SecretKey, EndGameAutoSaveModel.MapId, EndGameAutoSaveModel.UserId);
                 }
                 catch
@@ -121,9 +122,8 @@ namespace RalriRio.ObjectSeries
         }
         internal static void OnMapEnd()
         {
-            // objects is kept until the next OnMapLoad, which saves a requested end-game save
-            // from it and then clears it.
-            Scores.Clear();
+            // objects and Scores are kept until the next OnMapLoad, which saves a requested
+            // end-game save from them and then clears them.
             GameFlag = false;
             CloseSocket();
             GlobalMessage = new ConcurrentQueue<KeyValuePair<string, string>>();
@@ -205,8 +205,8 @@ namespace RalriRio.ObjectSeries
         /// <summary>
         /// Return codes: 0 means loaded or started empty, -1 means bad authentication, -2 means in
         /// use, -5 means no link code, -3 means already initialised for this user, and -999 means
-        /// an unexpected error. Any other server reply, including the unusable-state text, still
-        /// ends in 0 with an empty object.
+        /// a failed request, a reply that does not parse or another unexpected error. The
+        /// unusable-state text still ends in 0 with an empty object.
         /// </summary>
         private static JassInteger ObjectCharacterInit(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character)
         {
@@ -253,22 +253,19 @@ namespace RalriRio.ObjectSeries
                         }
                         if (Result != "사용할 수 없는 상태입니다.")
                         {
-                            // The socket is started before the reply is parsed, so a non-JSON
-                            // reply still leaves a running socket while the user gets an empty
-                            // object.
-                            RunSocket(MapId, UserId, Character);
+                            // The socket is started only after the reply parses.
                             O = JObject.Parse(Result);
+                            RunSocket(MapId, UserId, Character);
 
                         }
 
                     }
                     catch
                     {
-
+                        // Nothing is added, so a later Save cannot overwrite the stored object
+                        // with an empty one.
+                        return -999;
                     }
-                    // When the post or the parse fails, the user still gets an empty object and a
-                    // zero score. After that, the setters and Save behave as if loading had
-                    // succeeded.
                     if (O == null)
                     {
                         O = new JObject();
@@ -431,17 +428,19 @@ namespace RalriRio.ObjectSeries
         }
         /// <summary>
         /// This is async void, so callers cannot await it or see its exceptions, and Init returns
-        /// before the connection is made. Each call replaces the static client without closing the
-        /// previous one.
+        /// before the connection is made. Each call closes the previous client and replaces it;
+        /// the loop reads only its own socket.
         /// </summary>
         public static async void RunSocket(string MapId, string UserId, string Character)
         {
+            ClientWebSocket socket = null;
             try
             {
                 Trace.WriteLine("웹소켓 준비");
                 var url = "ws://" + Common.Connector.SocketUrl() + ":5000";
                 Trace.WriteLine(url);
-                client = new ClientWebSocket();
+                CloseSocket();
+                socket = client = new ClientWebSocket();
                 client.Options.SetRequestHeader("MapId", WebUtility.UrlEncode(MapId));
                 client.Options.SetRequestHeader("UserId", WebUtility.UrlEncode(UserId));
                 client.Options.SetRequestHeader("Character", WebUtility.UrlEncode(Character));
@@ -449,14 +448,14 @@ namespace RalriRio.ObjectSeries
                 await client.ConnectAsync(new Uri(url + "/Origin"), CancellationToken.None);
                 Trace.WriteLine("연결됨 메세지 수신 준비");
 
-                PingPong(client);
+                PingPong(socket);
                 // A new 4096-byte buffer is read per receive and each read is parsed as one
                 // complete JSON message. The loop never checks EndOfMessage or close frames, so a
                 // close or any parse error falls through to the catch below.
                 while (true)
                 {
                     var buffer = new byte[4096];
-                    var result = await client.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                     var data = Encoding.UTF8.GetString(buffer, 0, result.Count);
                     JObject rj = JObject.Parse(data);
                     Trace.WriteLine(data);
@@ -477,7 +476,7 @@ namespace RalriRio.ObjectSeries
                     {
                         Trace.WriteLine("서버 요청으로 연결해제 재연결 불가능");
                         // A server "disconn" blocks reconnection until the next map load or map
-                        // end resets the flag. CloseSocket nulls the client, so the next receive
+                        // end resets the flag. CloseSocket aborts this socket, so the next receive
                         // throws and ends this loop.
                         reconnectforce = true;
                         CloseSocket();
@@ -500,14 +499,16 @@ namespace RalriRio.ObjectSeries
                 }
                 // Reconnection happens every 30 seconds only while a game is active and the server
                 // has not forced a disconnect. It works by calling the method again rather than
-                // looping.
+                // looping, and only if the game is still on and no other socket has replaced or
+                // closed this one during the wait.
                 if (GameFlag)
                 {
                     if (!reconnectforce)
                     {
                         Trace.WriteLine("재연결 대기중");
                         await Task.Delay(30000);
-                        RunSocket(MapId, UserId, Character);
+                        if (GameFlag && socket == client)
+                            RunSocket(MapId, UserId, Character);
                     }
                 }
             }
@@ -632,12 +633,12 @@ namespace RalriRio.ObjectSeries
             // that.
             return (objects.ContainsKey(UserId) && objects[UserId].ContainsKey(Field)) ? objects[UserId][Field].Value<int>() : 0;
         }
-        /// <summary>
-        /// Unlike the other accessors, this setter and the getter below do not apply FixUserId, so
-        /// they use the caller's UserId as given.
-        /// </summary>
         private static void ObjectCharacterSetString(JassStringArg UserId, JassStringArg Field, JassStringArg value)
         {
+            if (!string.IsNullOrEmpty(Common.Connector.FixUserId))
+            {
+                UserId = Common.Connector.FixUserId;
+            }
             if (UserId == null)
             {
                 return;
@@ -657,6 +658,10 @@ namespace RalriRio.ObjectSeries
         }
         private static JassStringRet ObjectCharacterGetString(JassStringArg UserId, JassStringArg Field)
         {
+            if (!string.IsNullOrEmpty(Common.Connector.FixUserId))
+            {
+                UserId = Common.Connector.FixUserId;
+            }
             return (UserId == null || Field == null) ? string.Empty : (objects.ContainsKey(UserId) && objects[UserId].ContainsKey(Field)) ? objects[UserId][Field].Value<string>() : string.Empty;
         }
         private static void ObjectCharacterSetBoolean(JassStringArg UserId, JassStringArg Field, JassBoolean value)
@@ -742,7 +747,7 @@ namespace RalriRio.ObjectSeries
         }
         /// <summary>
         /// The guard checks objects, not Scores. A user created only through EndSync has no score
-        /// entry, so this would throw on the missing key.
+        /// entry yet and starts from 0.
         /// </summary>
         private static void ObjectCharacterAddScore(JassStringArg UserId, JassInteger value)
         {
@@ -756,7 +761,8 @@ namespace RalriRio.ObjectSeries
             }
             if (objects.ContainsKey(UserId))
             {
-                Scores[UserId] += (int)value;
+                Scores.TryGetValue(UserId, out decimal score);
+                Scores[UserId] = score + (int)value;
             }
         }
         private static void ObjectCharacterSetScore(JassStringArg UserId, JassInteger value)

@@ -108,7 +108,8 @@ namespace RalriRio.ObjectSeries
 
         /// <summary>
         /// Return codes: 0 loaded or started empty, -1 bad auth, -2 in use, -3 already loaded for
-        /// this UserId, -5 no code for the name, -999 unexpected error.
+        /// this UserId, -5 no code for the name, -999 failed request, unparsable reply or
+        /// unexpected error.
         /// </summary>
         delegate JassInteger ObjectCharacterShareInitPrototype(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character);
         static JassInteger ObjectCharacterShareInit(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character)
@@ -156,16 +157,17 @@ namespace RalriRio.ObjectSeries
                             return -1;
                         if (result == "해당 닉네임의 코드가 없습니다")
                             return -5;
-                        // This reply, or any reply that does not parse, or a failed request,
-                        // leaves Obj null, and the player starts with an empty object and returns
-                        // 0, the same as a successful load.
+                        // This reply leaves Obj null, and the player starts with an empty object
+                        // and returns 0, the same as a successful load.
                         if (result != "사용할 수 없는 상태입니다.")
                             Obj = JObject.Parse(result);
 
                     }
                     catch
                     {
-
+                        // A failed request or a reply that does not parse adds nothing, so a later
+                        // Save cannot overwrite the stored object with an empty one.
+                        return -999;
                     }
                     if (Obj == null)
                         Obj = new JObject();
