@@ -99,8 +99,8 @@ namespace RalriRio.ObjectSeries
                 {
                     // The deferred end-game save runs at the next map load, using whatever object
                     // and score were left in memory for the user. It must therefore run before
-                    // objects.Clear() and Scores.Clear() below. Any failure, including a missing user, is swallowed
-                    // so that loading still proceeds.
+                    // objects.Clear() and Scores.Clear() below. Any failure, including a missing
+                    // user, is swallowed so that loading still proceeds.
                     EndGameAutoSaveModel.ObjectCode = JsonConvert.SerializeObject(objects[EndGameAutoSaveModel.UserId]);
                     EndGameAutoSaveModel.Score = Scores[EndGameAutoSaveModel.UserId];
                     Connector.Post("api/JNObjects/SaveObjectCharacter", EndGameAutoSaveModel, EndGameAutoSaveModel.SecretKey, EndGameAutoSaveModel.MapId, EndGameAutoSaveModel.UserId);
