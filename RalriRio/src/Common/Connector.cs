@@ -19,13 +19,7 @@ namespace RalriRio.Common
 
         internal static string Post(string method, object obj, string SecretKey, string MapId)
         {
-            // _LastHash starts as null, so the check below always passes and Local.LastHash is
-            // read on every call.
-            string _LastHash = null;
-            if (_LastHash == null)
-            {
-                _LastHash = Local.LastHash;
-            }
+            string _LastHash = Local.LastHash;
 
             // Returns a user-facing status string rather than throwing. Callers get this text
             // where they would expect a server reply.
@@ -76,13 +70,8 @@ namespace RalriRio.Common
         /// </summary>
         internal static string Post(string method, object obj, string SecretKey, string MapId, string UserId)
         {
-            string _LastHash = null;
+            string _LastHash = Local.LastHash;
             string _ConnectCode = null;
-
-            if (_LastHash == null)
-            {
-                _LastHash = Local.LastHash;
-            }
 
             if (String.IsNullOrEmpty(_LastHash))
             {
