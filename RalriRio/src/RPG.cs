@@ -48,17 +48,17 @@ namespace RalriRio
             {
                 // A non-empty FixUserId replaces whatever user id the map passed, so every save
                 // goes under that id. The same override appears in every per-user native below.
-                if (!string.IsNullOrEmpty(RalriRio.Common.Connector.FixUserId)) 
+                if (!string.IsNullOrEmpty(Connector.FixUserId)) 
                 {
-                    UserId = RalriRio.Common.Connector.FixUserId;
+                    UserId = Connector.FixUserId;
 
                 }
                 // The trace leaves out Code and SecretKey and only records which map, user and
                 // character were saved.
                 Trace.WriteLine(JsonConvert.SerializeObject(new { MapId, UserId, Character, _ = Local.LastHash }));
 
-                var data = new ReqModel {MapId = (string) MapId, UserId = (string) UserId,  Character = (string) Character, Code = (string) Code};
-                return Connector.Post("api/RPG/SetSaveCode", data, (string) SecretKey, (string) MapId, (string) UserId);
+                var data = new ReqModel {MapId = MapId, UserId = UserId,  Character = Character, Code = Code};
+                return Connector.Post("api/RPG/SetSaveCode", data, SecretKey, MapId, UserId);
             }
             catch
             {
@@ -74,15 +74,15 @@ namespace RalriRio
         {
             try
             {
-                if (!string.IsNullOrEmpty(RalriRio.Common.Connector.FixUserId))
+                if (!string.IsNullOrEmpty(Connector.FixUserId))
                 {
-                    UserId = RalriRio.Common.Connector.FixUserId;
+                    UserId = Connector.FixUserId;
 
                 }
                 Trace.WriteLine(JsonConvert.SerializeObject(new { MapId, UserId, Character, _ = Local.LastHash }));
 
-                var data = new ReqModel {MapId = (string) MapId, UserId = (string) UserId, Character = (string) Character};
-                return Connector.Post("api/RPG/GetLoadCode", data, (string) SecretKey, (string) MapId, (string) UserId);
+                var data = new ReqModel {MapId = MapId, UserId = UserId, Character = Character};
+                return Connector.Post("api/RPG/GetLoadCode", data, SecretKey, MapId, UserId);
             }
             catch (Exception ex)
             {
@@ -93,13 +93,13 @@ namespace RalriRio
         {
             try
             {
-                if (!string.IsNullOrEmpty(RalriRio.Common.Connector.FixUserId))
+                if (!string.IsNullOrEmpty(Connector.FixUserId))
                 {
-                    UserId = RalriRio.Common.Connector.FixUserId;
+                    UserId = Connector.FixUserId;
                 }
-                var data = new ReqModel  { MapId = (string)MapId, Character = (string)Character,  UserId = (string)UserId, Loging = (string)Loging, Version = (string)Version }; 
-                Trace.Write(Newtonsoft.Json.JsonConvert.SerializeObject(data));
-                return RalriRio.Common.Connector.Post("api/RPG/SetLog",  data, (string)SecretKey, (string)MapId, (string)UserId);
+                var data = new ReqModel  { MapId = MapId, Character = Character,  UserId = UserId, Loging = Loging, Version = Version }; 
+                Trace.Write(JsonConvert.SerializeObject(data));
+                return Connector.Post("api/RPG/SetLog",  data, SecretKey, MapId, UserId);
             }
             catch (Exception ex)
             {
@@ -110,25 +110,25 @@ namespace RalriRio
         {
             try
             {
-                if (!string.IsNullOrEmpty(RalriRio.Common.Connector.FixUserId))
+                if (!string.IsNullOrEmpty(Connector.FixUserId))
                 {
-                    UserId = RalriRio.Common.Connector.FixUserId;
+                    UserId = Connector.FixUserId;
 
                 }
 
                 var data = new ReqModel
                 {
-                    MapId = (string)MapId,
-                    Character = (string)Character,
-                    UserId = (string)UserId,
-                    Loging = (string)Loging,
-                    Version = (string)Version,
-                    LogType = (string)LogType
+                    MapId = MapId,
+                    Character = Character,
+                    UserId = UserId,
+                    Loging = Loging,
+                    Version = Version,
+                    LogType = LogType
                 };
 
                 // Sends to the same endpoint as SetLog. The only difference is the extra LogType
                 // field.
-                return RalriRio.Common.Connector.Post("api/RPG/SetLog", data, (string)SecretKey, (string)MapId, (string)UserId);
+                return Connector.Post("api/RPG/SetLog", data, SecretKey, MapId, UserId);
             }
             catch (Exception ex)
             {
@@ -162,9 +162,9 @@ namespace RalriRio
         static JassInteger RPGGetCharacterCount(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey)
         {
 
-            if (!string.IsNullOrEmpty(RalriRio.Common.Connector.FixUserId))
+            if (!string.IsNullOrEmpty(Connector.FixUserId))
             {
-                UserId = RalriRio.Common.Connector.FixUserId;
+                UserId = Connector.FixUserId;
 
             }
 
@@ -175,7 +175,7 @@ namespace RalriRio
             {
                 // SecretKey goes into the body here as well as to Connector.Post. The save, load
                 // and log calls pass it only as the Post argument.
-                var data = new ReqModel {SecretKey = (string) SecretKey, UserId = (string) UserId, MapId = (string) MapId};
+                var data = new ReqModel {SecretKey = SecretKey, UserId = UserId, MapId = MapId};
                 // Drops the previous list before the request, so a stale list from an earlier call
                 // is never served if this one fails.
                 if (characters.ContainsKey(UserId)) characters.Remove(UserId);
@@ -183,7 +183,7 @@ namespace RalriRio
                 var index = 0;
                 try
                 {
-                    var list2 = JsonConvert.DeserializeObject<CharacterList>(Connector.Post("api/JNObjects/GetCharacterList", data, (string) SecretKey, (string) MapId, (string) UserId));
+                    var list2 = JsonConvert.DeserializeObject<CharacterList>(Connector.Post("api/JNObjects/GetCharacterList", data, SecretKey, MapId, UserId));
                     list = list2.list;
                     index = list2.Index;
                 }
@@ -212,9 +212,9 @@ namespace RalriRio
         
         static JassStringRet RPGGetCharacterNameByIndex(JassStringArg UserId, JassInteger index)
         {
-            if (!string.IsNullOrEmpty(RalriRio.Common.Connector.FixUserId))
+            if (!string.IsNullOrEmpty(Connector.FixUserId))
             {
-                UserId = RalriRio.Common.Connector.FixUserId;
+                UserId = Connector.FixUserId;
             }
             if ((string) UserId == null) return string.Empty;
             try
@@ -234,11 +234,11 @@ namespace RalriRio
         {
             try
             {
-                var data = new ReqModel  { MapId = (string)MapId, Loging = (string)Loging,  Version = (string)Version }; 
-                Trace.Write(Newtonsoft.Json.JsonConvert.SerializeObject(data));
+                var data = new ReqModel  { MapId = MapId, Loging = Loging,  Version = Version }; 
+                Trace.Write(JsonConvert.SerializeObject(data));
                 // Map-level log with no user id, so no FixUserId override applies and
                 // Connector.Post gets no user argument.
-                return RalriRio.Common.Connector.Post("api/RPG/MapServerLog",  data, (string)SecretKey, (string)MapId);
+                return Connector.Post("api/RPG/MapServerLog",  data, SecretKey, MapId);
             }
             catch (Exception ex)
             {
@@ -251,10 +251,10 @@ namespace RalriRio
         {
             try
             {
-                var data = new ReqModel  { MapId = (string)MapId, Loging = (string)Loging,  Version = (string)Version }; 
-                Trace.Write(Newtonsoft.Json.JsonConvert.SerializeObject(data));
+                var data = new ReqModel  { MapId = MapId, Loging = Loging,  Version = Version }; 
+                Trace.Write(JsonConvert.SerializeObject(data));
                 // Same payload as MapServerLog, sent to a separate public endpoint.
-                return RalriRio.Common.Connector.Post("api/RPG/PublicMapServerLog",  data, (string)SecretKey, (string)MapId);
+                return Connector.Post("api/RPG/PublicMapServerLog",  data, SecretKey, MapId);
             }
             catch (Exception ex)
             {
@@ -268,14 +268,14 @@ namespace RalriRio
             {
                 var data = new ReqModel
                 {
-                    MapId = (string)MapId,
-                    Loging = (string)Loging,
-                    Version = (string)Version,
-                    LogType = (string)LogType
+                    MapId = MapId,
+                    Loging = Loging,
+                    Version = Version,
+                    LogType = LogType
                 };
-                Trace.Write(Newtonsoft.Json.JsonConvert.SerializeObject(data));
+                Trace.Write(JsonConvert.SerializeObject(data));
                 // Shares the MapServerLog endpoint. LogType is the only added field.
-                return RalriRio.Common.Connector.Post("api/RPG/MapServerLog", data, (string)SecretKey, (string)MapId);
+                return Connector.Post("api/RPG/MapServerLog", data, SecretKey, MapId);
             }
             catch (Exception ex)
             {
