@@ -42,7 +42,7 @@ namespace RalriRio
         }
 
 
-        #region DailyCheckToday (DailyCheckToday, DailyCheckToday)
+        #region DailyCheckToday
         /// <summary>
         /// The argument order is MapId, UserId, SecretKey, Character, DailyType. SecretKey comes
         /// third here, while ReqModel declares it last, so scripts have to follow the delegate's
@@ -71,7 +71,7 @@ namespace RalriRio
 
                 // The reply string from Post goes back to the script unchanged. Callers cannot
                 // tell it apart from the error text below except by its content.
-                return Connector.Post($"api/UserDaily/LoadDay", req, SecretKey, MapId, UserId);
+                return Connector.Post("api/UserDaily/LoadDay", req, SecretKey, MapId, UserId);
             }
             catch
             {
@@ -83,7 +83,7 @@ namespace RalriRio
         }
         #endregion
 
-        #region DailyCheckTodayList (DailyCheckTodayList, DailyCheckTodayList)
+        #region DailyCheckTodayList
         private delegate JassStringRet DailyCheckTodayListPrototype(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character, JassStringArg DailyType);
         private static JassStringRet DailyCheckTodayList(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character, JassStringArg DailyType)
         {
@@ -102,7 +102,7 @@ namespace RalriRio
                     DailyType = DailyType
                 };
 
-                return Connector.Post($"api/UserDaily/LoadDayList", req, SecretKey, MapId, UserId);
+                return Connector.Post("api/UserDaily/LoadDayList", req, SecretKey, MapId, UserId);
             }
             catch
             {
@@ -111,7 +111,7 @@ namespace RalriRio
         }
         #endregion
 
-        #region DailyCountWeek (DailyCountWeek, DailyCountWeek)
+        #region DailyCountWeek
         /// <summary>
         /// This delegate adds a sixth argument, WeekDay, after DailyType. Only the two week natives
         /// take it.
@@ -137,7 +137,7 @@ namespace RalriRio
 
                 // WeekDay is passed on as given, and the server interprets it. Nothing here checks
                 // or converts its value.
-                return Connector.Post($"api/UserDaily/LoadWeek", req, SecretKey, MapId, UserId);
+                return Connector.Post("api/UserDaily/LoadWeek", req, SecretKey, MapId, UserId);
             }
             catch(Exception ex)
             {
@@ -148,7 +148,7 @@ namespace RalriRio
         }
         #endregion
 
-        #region DailyCountWeekList (DailyCountWeekList, DailyCountWeekList)
+        #region DailyCountWeekList
         private delegate JassStringRet DailyCountWeekListPrototype(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character, JassStringArg DailyType, JassStringArg WeekDay);
         private static JassStringRet DailyCountWeekList(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character, JassStringArg DailyType, JassStringArg WeekDay)
         {
@@ -168,7 +168,7 @@ namespace RalriRio
                     WeekDay = WeekDay
                 };
 
-                return Connector.Post($"api/UserDaily/LoadWeekList", req, SecretKey, MapId, UserId);
+                return Connector.Post("api/UserDaily/LoadWeekList", req, SecretKey, MapId, UserId);
             }
             catch (Exception ex)
             {
@@ -177,7 +177,7 @@ namespace RalriRio
         }
         #endregion
 
-        #region DailyCountMonth (DailyCountMonth, DailyCountMonth)
+        #region DailyCountMonth
         /// <summary>
         /// The month natives take no WeekDay, so it is sent as null in the body.
         /// </summary>
@@ -199,7 +199,7 @@ namespace RalriRio
                     DailyType = DailyType
                 };
 
-                return Connector.Post($"api/UserDaily/LoadMonth", req, SecretKey, MapId, UserId);
+                return Connector.Post("api/UserDaily/LoadMonth", req, SecretKey, MapId, UserId);
             }
             catch (Exception ex)
             {
@@ -208,7 +208,7 @@ namespace RalriRio
         }
         #endregion
 
-        #region DailyCountMonthList (DailyCountMonthList, DailyCountMonthList)
+        #region DailyCountMonthList
         private delegate JassStringRet DailyCountMonthListPrototype(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character, JassStringArg DailyType);
         private static JassStringRet DailyCountMonthList(JassStringArg MapId, JassStringArg UserId, JassStringArg SecretKey, JassStringArg Character, JassStringArg DailyType)
         {
@@ -227,7 +227,7 @@ namespace RalriRio
                     DailyType = DailyType
                 };
 
-                return Connector.Post($"api/UserDaily/LoadMonthList", req, SecretKey, MapId, UserId);
+                return Connector.Post("api/UserDaily/LoadMonthList", req, SecretKey, MapId, UserId);
             }
             catch (Exception ex)
             {
@@ -236,7 +236,7 @@ namespace RalriRio
         }
         #endregion
 
-        #region DailySave (DailySave, DailySave)
+        #region DailySave
         /// <summary>
         /// This native has the same five arguments as the lookups. The Save endpoint is what makes
         /// it write an entry instead of reading one.
@@ -262,7 +262,7 @@ namespace RalriRio
                 // Any failure, including one that happens after the server received the request,
                 // comes back as the same error text. A retry from the script may therefore send
                 // the same entry twice.
-                return Connector.Post($"api/UserDaily/Save", req, SecretKey, MapId, UserId);
+                return Connector.Post("api/UserDaily/Save", req, SecretKey, MapId, UserId);
             }
             catch (Exception ex)
             {
