@@ -42,24 +42,24 @@ namespace ToolJNLocator
                 bool failed = false;
 
 
-                foreach (ResModel.Data footerFile in model.Lib)
+                foreach (ResModel.Data file in model.Lib)
                 {
                     
                     using(MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
                     {
                         StringBuilder strBuilder = new StringBuilder();
 
-                        string path = $"{Path.Combine(UpdatePath, RelativeLibPath)}\\{footerFile.Name}";
+                        string path = $"{Path.Combine(UpdatePath, RelativeLibPath)}\\{file.Name}";
 
                         if (!IsInsideFolder(Path.Combine(UpdatePath, RelativeLibPath), path))
                         {
-                            Console.WriteLine($"에러발생 : 잘못된 파일 이름입니다. ({footerFile.Name})");
+                            Console.WriteLine($"에러발생 : 잘못된 파일 이름입니다. ({file.Name})");
                             continue;
                         }
 
                         if (File.Exists(path))
                         {
-                            byte[] hash = md5.ComputeHash(File.ReadAllBytes($"{path}"));
+                            byte[] hash = md5.ComputeHash(File.ReadAllBytes(path));
 
                             for (int i = 0; i < hash.Length; i++)
                             {
@@ -69,31 +69,31 @@ namespace ToolJNLocator
 
                         
 
-                        if (strBuilder.ToString() != footerFile.Hash)
+                        if (strBuilder.ToString() != file.Hash)
                         {
                             res = 0;
-                            failed |= !await InstallBinary(footerFile.Name, path, footerFile.Link);
+                            failed |= !await InstallBinary(file.Name, path, file.Link);
                         }
                     }
                 }
 
-                foreach (ResModel.Data footerFile in model.Plugin)
+                foreach (ResModel.Data file in model.Plugin)
                 {
                     using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
                     {
                         StringBuilder strBuilder = new StringBuilder();
 
-                        string path = $"{Path.Combine(UpdatePath, RelativePluginPath)}\\{footerFile.Name}";
+                        string path = $"{Path.Combine(UpdatePath, RelativePluginPath)}\\{file.Name}";
 
                         if (!IsInsideFolder(Path.Combine(UpdatePath, RelativePluginPath), path))
                         {
-                            Console.WriteLine($"에러발생 : 잘못된 파일 이름입니다. ({footerFile.Name})");
+                            Console.WriteLine($"에러발생 : 잘못된 파일 이름입니다. ({file.Name})");
                             continue;
                         }
 
                         if (File.Exists(path))
                         {
-                            byte[] hash = md5.ComputeHash(File.ReadAllBytes($"{Path.Combine(UpdatePath, RelativePluginPath)}\\{footerFile.Name}"));
+                            byte[] hash = md5.ComputeHash(File.ReadAllBytes(path));
 
                             for (int i = 0; i < hash.Length; i++)
                             {
@@ -102,11 +102,11 @@ namespace ToolJNLocator
                         }
 
 
-                        if (strBuilder.ToString() != footerFile.Hash)
+                        if (strBuilder.ToString() != file.Hash)
                         {
                             res = 0;
 
-                            failed |= !await InstallBinary(footerFile.Name, path, footerFile.Link);
+                            failed |= !await InstallBinary(file.Name, path, file.Link);
                         }
                     }
                 }
@@ -168,19 +168,19 @@ namespace ToolJNLocator
             {
                 case -1:
                 {
-                    Console.WriteLine($"Tool 플러그인 파일 다운로드: 실패");
+                    Console.WriteLine("Tool 플러그인 파일 다운로드: 실패");
                     break;
                 }
 
                 case 0:
                 {
-                    Console.WriteLine($"Tool 플러그인 파일 다운로드: 성공");
+                    Console.WriteLine("Tool 플러그인 파일 다운로드: 성공");
                     break;
                 }
 
                 case 1:
                 {
-                    Console.WriteLine($"Tool 플러그인 파일 다운로드: 없음");
+                    Console.WriteLine("Tool 플러그인 파일 다운로드: 없음");
                     break;
                 }
             }
