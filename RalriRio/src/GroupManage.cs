@@ -204,8 +204,7 @@ namespace RalriRio
         {
             try
             {
-                KeyValuePair<string, string> e = WaitingList[Index];
-                return e.Key;
+                return WaitingList[Index].Key;
             }
             catch (Exception e)
             {
@@ -221,8 +220,7 @@ namespace RalriRio
         {
             try
             {
-                KeyValuePair<string, string> e = WaitingList[Index];
-                return e.Key;
+                return WaitingList[Index].Key;
             }
             catch (Exception e)
             {
@@ -239,8 +237,7 @@ namespace RalriRio
         {
             try
             {
-                KeyValuePair<string, string> e = WaitingList[Index];
-                return e.Value;
+                return WaitingList[Index].Value;
             }
             catch (Exception e)
             {
@@ -256,8 +253,7 @@ namespace RalriRio
         {
             try
             {
-                KeyValuePair<string, string> e = WaitingList[Index];
-                return e.Value;
+                return WaitingList[Index].Value;
             }
             catch (Exception e)
             {
