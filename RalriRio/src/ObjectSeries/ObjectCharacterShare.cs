@@ -305,7 +305,7 @@ namespace RalriRio.ObjectSeries
 
 
             // Missing user or field gives false.
-            return (bool)(objects.ContainsKey(UserId) && objects[UserId].ContainsKey(Field) ? objects[UserId][Field].Value<bool>() : false);
+            return objects.ContainsKey(UserId) && objects[UserId].ContainsKey(Field) ? objects[UserId][Field].Value<bool>() : false;
         }
 
         delegate void ObjectCharacterShareSetRealPrototype(JassStringArg UserId, JassStringArg Field, JassRealArg value);

@@ -103,7 +103,7 @@ namespace RalriRio.ObjectSeries
 
 
             // Missing field gives false.
-            return (bool)(obj.ContainsKey(Field) ? obj[Field].Value<bool>() : false);
+            return obj.ContainsKey(Field) ? obj[Field].Value<bool>() : false;
         }
 
         delegate JassRealRet ObjectMapGetRealPrototype(JassStringArg Field);
