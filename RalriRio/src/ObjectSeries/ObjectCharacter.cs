@@ -461,16 +461,14 @@ namespace RalriRio.ObjectSeries
                     Trace.WriteLine(data);
                     if (rj["msgtype"].Value<string>() == "usermsg")
                     {
-                        var msg1 = rj["msg"].Value<string>();
-                        var msg2 = Convert.FromBase64String(msg1);
-                        msg1 = Encoding.UTF8.GetString(msg2);
+                        var msg = Encoding.UTF8.GetString(Convert.FromBase64String(rj["msg"].Value<string>()));
                         // Incoming chat text is capped at 500 characters after Base64 and UTF-8
                         // decoding.
-                        if (msg1.Length > 500)
+                        if (msg.Length > 500)
                         {
-                            msg1 = msg1.Substring(0, 500);
+                            msg = msg.Substring(0, 500);
                         }
-                        GlobalMessage.Enqueue(new KeyValuePair<string, string>(rj["id"].Value<string>(), msg1));
+                        GlobalMessage.Enqueue(new KeyValuePair<string, string>(rj["id"].Value<string>(), msg));
                     }
                     if (rj["msgtype"].Value<string>() == "disconn")
                     {
@@ -495,7 +493,7 @@ namespace RalriRio.ObjectSeries
                 Trace.WriteLine(e.Message);
                 if (e.InnerException != null)
                 {
-                    Trace.WriteLine(e.StackTrace.ToString());
+                    Trace.WriteLine(e.StackTrace);
                 }
                 // Reconnection happens every 30 seconds only while a game is active and the server
                 // has not forced a disconnect. It works by calling the method again rather than
@@ -896,7 +894,7 @@ namespace RalriRio.ObjectSeries
                         // sorts before "Char10".
                         if (Index == 1)
                         {
-                            System.Array.Sort(list, new StrCmpLogical());
+                            Array.Sort(list, new StrCmpLogical());
                         }
                     }
                     characters.Add(UserId, list);
@@ -999,7 +997,7 @@ namespace RalriRio.ObjectSeries
             // The object is replaced only when every slot announced by BeginSync has been filled,
             // because any null slot makes this return false and leave the buffer in place for
             // further SetSyncData calls.
-            if (UserId == null || !syncdata.TryGetValue(UserId, out string[] data) || data.Any(syncdata => syncdata == null))
+            if (UserId == null || !syncdata.TryGetValue(UserId, out string[] data) || data.Any(chunk => chunk == null))
             {
                 return false;
             }
@@ -1025,7 +1023,7 @@ namespace RalriRio.ObjectSeries
                 }
                 // The buffer is dropped only after a successful parse, so a failed EndSync can be
                 // retried after the bad chunks are resent.
-                ObjectCharacter.syncdata.Remove(UserId);
+                syncdata.Remove(UserId);
                 return true;
             }
         }
