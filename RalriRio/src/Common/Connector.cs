@@ -46,7 +46,7 @@ namespace RalriRio.Common
                     // example, key "k" and a 12-byte body give SHA512(Base64("k12")).
                     // ContentLength is taken from the already-serialized UTF-8 body, so the
                     // headers must be added after the content is built.
-                    content.Headers.Add("gi", SHA512HashFunc(BASE64HashFunc(SecretKey + content.Headers.ContentLength.ToString())));
+                    content.Headers.Add("gi", SHA512HashFunc(BASE64EncodeFunc(SecretKey + content.Headers.ContentLength.ToString())));
                     // se joins the last map hash with MapId and turns that into a 128-character
                     // hex SHA-512 digest.
                     content.Headers.Add("se", SHA512HashFunc(_LastHash + MapId));
@@ -107,7 +107,7 @@ namespace RalriRio.Common
                 {
 
                     client.Timeout = new TimeSpan(0, 0, 10);
-                    content.Headers.Add("gi", SHA512HashFunc(BASE64HashFunc(SecretKey + content.Headers.ContentLength.ToString())));
+                    content.Headers.Add("gi", SHA512HashFunc(BASE64EncodeFunc(SecretKey + content.Headers.ContentLength.ToString())));
                     content.Headers.Add("se", SHA512HashFunc(_LastHash + MapId));
                     content.Headers.Add("mapid", MapId);
                     content.Headers.Add("ConnectCode", _ConnectCode);
@@ -361,7 +361,7 @@ namespace RalriRio.Common
             return sb.ToString();
         }
 
-        private static string BASE64HashFunc(string str)
+        private static string BASE64EncodeFunc(string str)
         {
             return Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(str));
         }
