@@ -26,7 +26,7 @@ namespace RalriRio
         private static string SelectedCharacter;
         private static bool win;
 
-        private delegate void PVPSSV(JassStringArg s_1, JassStringArg s_2);
+        private delegate void PVPSSV(JassStringArg UserId, JassStringArg Text);
 
         private static void PVPLog(JassStringArg UserId, JassStringArg Log)
         {
@@ -61,7 +61,7 @@ namespace RalriRio
         }
 
 
-        private delegate void PVPSV(JassStringArg s);
+        private delegate void PVPSV(JassStringArg UserId);
 
         private static void PVPKill(JassStringArg UserId)
         {

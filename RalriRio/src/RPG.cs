@@ -183,9 +183,9 @@ namespace RalriRio
                 var index = 0;
                 try
                 {
-                    var list2 = JsonConvert.DeserializeObject<CharacterList>(Connector.Post("api/JNObjects/GetCharacterList", data, SecretKey, MapId, UserId));
-                    list = list2.list;
-                    index = list2.Index;
+                    var reply = JsonConvert.DeserializeObject<CharacterList>(Connector.Post("api/JNObjects/GetCharacterList", data, SecretKey, MapId, UserId));
+                    list = reply.list;
+                    index = reply.Index;
                 }
                 catch {
                 }

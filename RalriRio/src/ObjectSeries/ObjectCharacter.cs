@@ -234,7 +234,7 @@ namespace RalriRio.ObjectSeries
                         Trace.WriteLine("이미 있어서 안댐(score)");
                         return -3;
                     }
-                    JObject O = null;
+                    JObject Obj = null;
                     try
                     {
                         var Result = Connector.Post("api/JNObjects/InitObjectCharacter", m, SecretKey, MapId, UserId);
@@ -254,7 +254,7 @@ namespace RalriRio.ObjectSeries
                         if (Result != "사용할 수 없는 상태입니다.")
                         {
                             // The socket is started only after the reply parses.
-                            O = JObject.Parse(Result);
+                            Obj = JObject.Parse(Result);
                             RunSocket(MapId, UserId, Character);
 
                         }
@@ -266,11 +266,11 @@ namespace RalriRio.ObjectSeries
                         // with an empty one.
                         return -999;
                     }
-                    if (O == null)
+                    if (Obj == null)
                     {
-                        O = new JObject();
+                        Obj = new JObject();
                     }
-                    objects.Add(UserId, O);
+                    objects.Add(UserId, Obj);
                     Scores.Add(UserId, 0.0M);
                 }
                 return 0;
