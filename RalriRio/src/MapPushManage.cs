@@ -26,7 +26,7 @@ namespace RalriRio
 
         /// <summary>
         /// This is async void, so PushReg returns at once and every exception has to be caught
-        /// here. Each call disposes the previous client, which ends its loop, and makes a new one.
+        /// here. Each call closes the previous client, which ends its loop, and makes a new one.
         /// </summary>
         private static async void RunSocket(string MapId)
         {
@@ -35,7 +35,7 @@ namespace RalriRio
                 Trace.WriteLine("공지소켓 준비");
                 var url = Connector.SocketUrl();
                 var address = $"ws://{url}:5000";
-                client?.Dispose();
+                CloseSocket();
                 var socket = client = new ClientWebSocket();
                 client.Options.SetRequestHeader("MapId", MapId);
                 await client.ConnectAsync(new Uri(address + "/Notice"), CancellationToken.None);
